@@ -34,7 +34,7 @@ namespace SqliteCom2Dll
     ]
     public class DBOperation2 : DBOperationInterface2
     {
-        private string path = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\SqliteCom2Dll.log";
+        private string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SqliteCom2Dll.log");
 
         // <uuid, sqlite connection>
         private static Dictionary<string, SQLiteConnection> connectionMap;

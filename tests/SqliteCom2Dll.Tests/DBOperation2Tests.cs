@@ -52,7 +52,10 @@ namespace SqliteCom2Dll.Tests
             Assert.Throws<Exception>(() => db.execute("", null));
             Assert.Throws<Exception>(() => db.executeQuery(" ", null));
             Assert.Equal("Invalid sql!", Assert.Throws<Exception>(() => db.execute("delete from t where id in (select id from t)", null)).Message);
+            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SqliteCom2Dll.log");
+            string before = File.Exists(log) ? File.ReadAllText(log) : "";
             Assert.Equal("Invalid sql!", Assert.Throws<Exception>(() => db.executeQuery("delete from t", null)).Message);
+            Assert.Contains("(executeQuery)执行查询操作检查，非select语句", File.ReadAllText(log).Substring(before.Length));
         }
 
         [Fact]
