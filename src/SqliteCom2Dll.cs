@@ -278,7 +278,7 @@ namespace SqliteCom2Dll
                 throw new Exception("Null or empty string of paramter!");
             }
 
-            if (!querySql.Contains("select"))
+            if (!querySql.ToLowerInvariant().Contains("select"))
             {
                 printLog("(executeQuery)执行查询操作检查，非select语句");
                 throw new Exception("Invalid sql!");

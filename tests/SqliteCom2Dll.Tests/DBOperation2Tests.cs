@@ -48,6 +48,7 @@ namespace SqliteCom2Dll.Tests
             string json = twoRows();
             Assert.Equal(json, db.executeQuery("select * from t order by id", null));
             Assert.Null(db.executeQuery("select * from t where id = 3", null));
+            Assert.Equal(json, db.executeQuery("SELECT * FROM t ORDER BY id", null));
 
             Assert.Throws<Exception>(() => db.execute("", null));
             Assert.Throws<Exception>(() => db.executeQuery(" ", null));
