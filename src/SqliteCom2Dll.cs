@@ -47,6 +47,18 @@ namespace SqliteCom2Dll
         private static string databaseUrl;
         private static string password;
 
+        // live instances: the shared connections are closed only when the last one is finalized
+        private static int instanceCount = 0;
+        private static readonly object instanceLock = new object();
+
+        public DBOperation2()
+        {
+            lock (instanceLock)
+            {
+                instanceCount++;
+            }
+        }
+
         public string beginTransaction()
         {
             if (connectionMap == null)
@@ -135,7 +147,8 @@ namespace SqliteCom2Dll
 
        ~DBOperation2()
         {
-            if (connectionMap != null)
+            lock (instanceLock)
+            if (--instanceCount == 0 && connectionMap != null)
             {
                 try
                 {

@@ -9,7 +9,7 @@ namespace SqliteCom2Dll.Tests
     public class DBOperation2Tests
     {
         // One instance for all tests: the class keeps its connections in static maps,
-        // and the finalizer of a second instance would close the first one's connections.
+        // shared by every instance.
         private static readonly DBOperationInterface2 db = new DBOperation2();
 
         private static string newDatabaseFile()
@@ -68,6 +68,9 @@ namespace SqliteCom2Dll.Tests
             Assert.Equal(1, db.execute("insert into t(id, name) values (1, 'a')", uuid));
             Assert.Equal("{\"0\":\"{\\\"id\\\":1,\\\"name\\\":\\\"a\\\"}\"}", db.executeQuery("select * from t", uuid));
             Assert.Null(db.executeQuery("select * from t", null));
+            ((Action)(() => new DBOperation2()))();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             Assert.True(db.commit(uuid));
             Assert.NotNull(db.executeQuery("select * from t", null));
             Assert.Throws<Exception>(() => db.commit(uuid));
