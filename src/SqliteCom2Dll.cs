@@ -218,23 +218,23 @@ namespace SqliteCom2Dll
             {
                 StringBuilder sb;
                 StringWriter sw;
-                JsonWriter jsonWrtier;
+                JsonWriter jsonWriter;
                 int fieldCount = dataReader.FieldCount;
                 object[] objReadOneRow = new object[fieldCount];
                 while (dataReader.Read())
                 {
                     sb = new StringBuilder();
                     sw = new StringWriter(sb);
-                    jsonWrtier = new JsonTextWriter(sw);
+                    jsonWriter = new JsonTextWriter(sw);
 
                     dataReader.GetValues(objReadOneRow);
-                    jsonWrtier.WriteStartObject();
+                    jsonWriter.WriteStartObject();
                     for (int i = 0; i < fieldCount; i++)
                     {
-                        jsonWrtier.WritePropertyName(dataReader.GetName(i));
-                        jsonWrtier.WriteValue(objReadOneRow[i]);
+                        jsonWriter.WritePropertyName(dataReader.GetName(i));
+                        jsonWriter.WriteValue(objReadOneRow[i]);
                     }
-                    jsonWrtier.WriteEndObject();
+                    jsonWriter.WriteEndObject();
                     listData.Add(sb.ToString());
                 }
             }
@@ -256,14 +256,14 @@ namespace SqliteCom2Dll
             {
                 StringBuilder sb = new StringBuilder();
                 StringWriter sw = new StringWriter(sb);
-                JsonWriter jsonWrtier = new JsonTextWriter(sw);
-                jsonWrtier.WriteStartObject();
+                JsonWriter jsonWriter = new JsonTextWriter(sw);
+                jsonWriter.WriteStartObject();
                 for (int i = 0; i < listData.Count; i++)
                 {
-                    jsonWrtier.WritePropertyName(i.ToString());
-                    jsonWrtier.WriteValue(listData[i]);
+                    jsonWriter.WritePropertyName(i.ToString());
+                    jsonWriter.WriteValue(listData[i]);
                 }
-                jsonWrtier.WriteEndObject();
+                jsonWriter.WriteEndObject();
                 return sb.ToString();
             }
             catch (Exception e)
