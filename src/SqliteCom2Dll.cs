@@ -385,20 +385,20 @@ namespace SqliteCom2Dll
             }
         }
 
-        public string dbInitial(string dbUrl_parm,bool isEncrypted_param, string passpord_param)
+        public string dbInitial(string dbUrl_param,bool isEncrypted_param, string password_param)
         {
-            if (string.IsNullOrWhiteSpace(dbUrl_parm))
+            if (string.IsNullOrWhiteSpace(dbUrl_param))
             {
                 throw new Exception("the value of database url can't be null or black string!");
             }
-            if (!File.Exists(dbUrl_parm))
+            if (!File.Exists(dbUrl_param))
             {
-                printLog("database file is not exist, url:" + dbUrl_parm);
+                printLog("database file is not exist, url:" + dbUrl_param);
                 throw new Exception("database file is not exist!");
             }
-            databaseUrl = dbUrl_parm;
+            databaseUrl = dbUrl_param;
             isEncrypted = isEncrypted_param;
-            password = passpord_param;
+            password = password_param;
             connectionStr = generateConnectStr();
             connectionMap = new Dictionary<string, SQLiteConnection>();
             transactionMap = new Dictionary<string, SQLiteTransaction>();
