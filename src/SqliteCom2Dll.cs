@@ -89,12 +89,10 @@ namespace SqliteCom2Dll
                 printLog("(commit)提交事务失败，uuid " + uuid + "对应的连接不存在");
                 throw new Exception("Failed to commit since connection is not exist");
             }
-            SQLiteTransaction transaction = null;
             try
             {
                 
-                transaction = transactionMap[uuid];
-                transaction.Commit();
+                transactionMap[uuid].Commit();
 
 
                 SQLiteConnection connection = connectionMap[uuid];
@@ -121,11 +119,9 @@ namespace SqliteCom2Dll
                 printLog("(rollback)提交事务失败，uuid " + uuid + "对应的连接不存在");
                 throw new Exception("Failed to rollback since connection is not exist");
             }
-            SQLiteTransaction transaction = null;
             try
             {
-                transaction = transactionMap[uuid];
-                transaction.Rollback();
+                transactionMap[uuid].Rollback();
                 printLog("(rollback)回滚事务成功，uuid=" + uuid + "\r\n");
             }
             catch (Exception e)
